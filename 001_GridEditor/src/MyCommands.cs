@@ -462,6 +462,76 @@ namespace GridEditor
 			}
 			return true;
 		}
+		private bool EditorGroupStyleDefaultSize(Editor ed, AlxdSpreadSheet ssh)
+		{
+			bool finish = false;
+			PromptDoubleOptions opts = new PromptDoubleOptions("\nEnter the default size:");
+			opts.AllowNegative = false;
+			opts.AllowZero = false;
+			while (!finish)
+			{
+				PromptDoubleResult res = ed.GetDouble(opts);
+				if (res.Status == PromptStatus.OK)
+				{
+					// Slot 0x26 is the header box size that BlockReferenceOverrule draws.
+					ssh.AlxdSpreadSheetStyle[0x26] = res.Value;
+					ssh.RedrawBlockDefinition();
+					ssh.WriteToDictionary();
+					finish = true;
+				}
+				else if (res.Status == PromptStatus.Cancel)
+				{
+					finish = true;
+				}
+			}
+			return true;
+		}
+		private bool EditorGroupStyleJustify(Editor ed, AlxdSpreadSheet ssh)
+		{
+			SRV_SelectGridJustify(ssh);
+			ssh.WriteToDictionary();
+			return true;
+		}
+		private bool EditorGroupStyleBorders(Editor ed, AlxdSpreadSheet ssh)
+		{
+			return EditorGroupStyleSlot(ed, ssh, "\nSelect borders [All/Outside/None]: ", "All Outside None", 0x30);
+		}
+		private bool EditorGroupStyleFillCell(Editor ed, AlxdSpreadSheet ssh)
+		{
+			return EditorGroupStyleSlot(ed, ssh, "\nSelect cell fill [On/Off]: ", "On Off", 0x31);
+		}
+		private bool EditorGroupStyleTextFit(Editor ed, AlxdSpreadSheet ssh)
+		{
+			return EditorGroupStyleSlot(ed, ssh, "\nSelect text fit [None/Shrink/Stretch]: ", "None Shrink Stretch", 0x32);
+		}
+		private bool EditorGroupStyleTextType(Editor ed, AlxdSpreadSheet ssh)
+		{
+			return EditorGroupStyleSlot(ed, ssh, "\nSelect text type [Text/Mtext]: ", "Text Mtext", 0x33);
+		}
+		/// <summary>
+		/// Stores the chosen keyword in one style slot. Cancel leaves the style as it was.
+		/// </summary>
+		private bool EditorGroupStyleSlot(Editor ed, AlxdSpreadSheet ssh, string message, string keywords, int slot)
+		{
+			bool finish = false;
+			PromptKeywordOptions opts = new PromptKeywordOptions(message, keywords);
+			while (!finish)
+			{
+				PromptResult res = ed.GetKeywords(opts);
+				if (res.Status == PromptStatus.OK)
+				{
+					ssh.AlxdSpreadSheetStyle[slot] = res.StringResult;
+					ssh.RedrawBlockDefinition();
+					ssh.WriteToDictionary();
+					finish = true;
+				}
+				else if (res.Status == PromptStatus.Cancel)
+				{
+					finish = true;
+				}
+			}
+			return true;
+		}
 		#endregion Operations with group commands
 		
 		
@@ -551,7 +621,7 @@ namespace GridEditor
 						objId = new ObjectId((IntPtr) alxdSpreadSheet.BlockDefinitionID32);
 					}
 					acBlkRef = new BlockReference(new Point3d(0, 0, 0), objId);
-					AlxdJig mcj = new AlxdJig(acTrans, acBlkRef);
+					LorlatroJig mcj = new LorlatroJig(acTrans, acBlkRef);
 					mcj.AttUpdate();
 					bool finish = false;
 					do
@@ -899,7 +969,7 @@ namespace GridEditor
 					// for the jig and style previews but is not kept unless the user places it,
 					// when it is unerased below.
 					acBlkRef.Erase();
-					AlxdJig mcj = new AlxdJig(acTrans, acBlkRef);
+					LorlatroJig mcj = new LorlatroJig(acTrans, acBlkRef);
 					mcj.AttUpdate();
 					do
 					{
@@ -1121,6 +1191,7 @@ namespace GridEditor
 				collection.Add(new Point3d(position.X + dh, position.Y + dw, position.Z));
 				collection.Add(new Point3d(position.X + dh, position.Y, position.Z));
 				TextStyle textStyle = new TextStyle();
+				textStyle.TextSize = _textHeight;
 				Extents2d extents = textStyle.ExtentsBox(text, false, true, wd);
 				// Centres the label in the box: half the box size minus half the measured text
 				// extent, on each axis.
