@@ -30,7 +30,7 @@ namespace Host
         {
             AlxdGrid.Registration.Register();
             Instances.Clear();
-            string folder = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
             foreach (string name in PlugIns)
             foreach (Type type in Assembly.LoadFrom(Path.Combine(folder, name + ".dll")).GetTypes())
             {
@@ -60,6 +60,10 @@ namespace Host
                 }
             }
             Console.WriteLine();
+            // Mono prints an assertion when COM wrappers are still left for its own shutdown.
+            Instances.Clear();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         private static void Execute(string line)

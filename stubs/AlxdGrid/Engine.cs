@@ -642,7 +642,7 @@ namespace AlxdGrid
         /// </summary>
         internal static string Folder
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(StyleManager).Assembly.Location), "styles"); }
+            get { return Path.Combine(Path.GetDirectoryName(new Uri(typeof(StyleManager).Assembly.CodeBase).LocalPath), "styles"); }
         }
 
         private static string Names
