@@ -26,7 +26,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         OK = 0,
         NoChange = 1,
-        Cancel = 2,
     }
 
     [Flags]

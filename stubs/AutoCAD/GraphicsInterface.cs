@@ -14,7 +14,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public enum FillType
     {
-        FillAlways = 1,
         FillNever = 2,
     }
 
