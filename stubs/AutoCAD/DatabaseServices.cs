@@ -373,11 +373,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get { return "ATTRIB"; }
         }
 
+        /// <summary>
+        /// Takes the definition's tag; the caller places the text and sets its string.
+        /// </summary>
         public void SetAttributeFromBlock(AttributeDefinition definition, Matrix3d transform)
         {
             Tag = definition.Tag;
-            Position = definition.Position.TransformBy(transform);
-            TextString = definition.TextString;
         }
     }
 
