@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Runtime;
 using Xunit;
 
 namespace Tests
@@ -80,6 +81,17 @@ namespace Tests
             Assert.Contains("GalteNix 2.0", output);
             Assert.Contains("ATable Style Manager 8.0", output);
             Assert.Contains("ATable Table2Grid 1.0", output);
+            // Loaded with no drawing open, the plug-ins load without their banners.
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            Application.DocumentManager.MdiActiveDocument = null;
+            try
+            {
+                Assert.DoesNotContain("ATable Editor 8.0", Run(""));
+            }
+            finally
+            {
+                Application.DocumentManager.MdiActiveDocument = doc;
+            }
         }
 
         [Fact]
@@ -136,8 +148,8 @@ namespace Tests
         {
             string handle = NewTable();
             string output = Run("PICK " + handle + "\nALXDAT\nz\np\no\n" + handle + "\ni\nx\n");
-            Assert.Contains("\nZoom", output);
-            Assert.Contains("\nPan", output);
+            Assert.Contains("\n'Zoom ", output);
+            Assert.Contains("\n'Pan ", output);
             Assert.Contains("ATable [" + handle + "] already opened.", output);
             Assert.Contains("ATable [" + handle + "] already inserted.", output);
             Assert.Contains("Table editor closed.", output);
@@ -197,6 +209,11 @@ namespace Tests
             string opened = Run("(alxdat '(5 . \"" + handle + "\") '(65.0 40.0 0.0))\nx\n");
             Assert.Contains("Table editor opened on Table [" + handle + "].\nSelected B2", opened);
             Assert.EndsWith("\nT\nCommand: \n", opened);
+            Assert.Contains("Table editor opened on Table [" + handle + "]", Run("(alxdat \"" + handle + "\")\nx\n"));
+            // An entity name, as (handent) gives it, has no typed form at the host's prompt.
+            ObjectId id = Application.DocumentManager.MdiActiveDocument.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
+            Console.SetIn(new StringReader("x\n"));
+            Assert.True(new GridEditor.MyCommands().ADS_AlxdAt(new ResultBuffer(new TypedValue((int) LispDataType.ObjectId, id))));
         }
 
         [Fact]

@@ -657,6 +657,7 @@ namespace GridEditor
 						}
 						else if (dr.Status == PromptStatus.Cancel)
 						{
+							acBlkRef.Dispose();
 							finish = true;
 						}
 					} while (!finish);
@@ -747,10 +748,10 @@ namespace GridEditor
 					switch (res.StringResult)
 					{
 						case "Zoom":
-							acDoc.SendStringToExecute("Zoom", true, true, true);
+							acDoc.SendStringToExecute("'Zoom ", true, true, true);
 							break;
 						case "Pan":
-							acDoc.SendStringToExecute("Pan", true, true, true);
+							acDoc.SendStringToExecute("'Pan ", true, true, true);
 							break;
 						case "Open":
 							SRV_SelectGridOnScreen(app);
@@ -1193,6 +1194,7 @@ namespace GridEditor
 				TextStyle textStyle = new TextStyle();
 				textStyle.TextSize = _textHeight;
 				Extents2d extents = textStyle.ExtentsBox(text, false, true, wd);
+				textStyle.Dispose();
 				// Centres the label in the box: half the box size minus half the measured text
 				// extent, on each axis.
 				Point3d textPos = new Point3d(position.X + dh / 2 - (extents.MaxPoint.X - extents.MinPoint.X) / 2, position.Y + dw / 2 - (extents.MaxPoint.Y - extents.MinPoint.Y) / 2, position.Z);
@@ -1220,6 +1222,7 @@ namespace GridEditor
 				TextStyle textStyle = new TextStyle();
 				textStyle.TextSize = _textHeight;
 				Extents2d extents = textStyle.ExtentsBox(text, false, true, wd);
+				textStyle.Dispose();
 				Point3d textPos = new Point3d(position.X - dh / 2 - (extents.MaxPoint.X - extents.MinPoint.X) / 2, position.Y - dw / 2 - (extents.MaxPoint.Y - extents.MinPoint.Y) / 2, position.Z);
 				wd.Geometry.Polyline(collection, normal, IntPtr.Zero);
 				wd.Geometry.Text(textPos, normal, Vector3d.XAxis, _textHeight, 1, 0, text);
@@ -1335,10 +1338,12 @@ namespace GridEditor
 					switch (value.TypeCode)
 					{
 						case (short) DxfCode.FirstEntityId:
+						case (short) LispDataType.ObjectId:
 							objectId = (ObjectId) value.Value;
 							_isObjectId = true;
 							break;
 						case (short) DxfCode.Handle:
+						case (short) LispDataType.Text:
 							// The handle arrives as a hex string, e.g. "1A3" parses to 419.
 							Int64 adr = Convert.ToInt64(value.Value.ToString(), 16);
 							Handle hand = new Handle(adr);

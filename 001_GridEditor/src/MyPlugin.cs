@@ -14,8 +14,8 @@ namespace GridEditor
         void IExtensionApplication.Initialize()
         {
             var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
-            var ed = doc.Editor;
-            ed.WriteMessage("\nATable Editor 8.0 Copyright 2001 - 2012 Sample Author");
+            var ed = doc?.Editor;
+            ed?.WriteMessage("\nATable Editor 8.0 Copyright 2001 - 2012 Sample Author");
         }
         void IExtensionApplication.Terminate()
         { }

@@ -16,8 +16,8 @@ namespace GalteNix
     void IExtensionApplication.Initialize()
     {
       Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
-      Autodesk.AutoCAD.EditorInput.Editor ed = doc.Editor;
-      ed.WriteMessage("\nGalteNix 2.0 Copyright 2012 Sample Author");
+      Autodesk.AutoCAD.EditorInput.Editor ed = doc?.Editor;
+      ed?.WriteMessage("\nGalteNix 2.0 Copyright 2012 Sample Author");
     }
  
     void IExtensionApplication.Terminate()

@@ -8,9 +8,8 @@ namespace GridStyleManager
     {
         void IExtensionApplication.Initialize()
         {
-            // Initialize assumes an open active document; without one this line fails.
-            Editor ed = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
-            ed.WriteMessage("\nATable Style Manager 8.0 Copyright 2001 - 2012 Example Software");
+            Editor ed = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Editor;
+            ed?.WriteMessage("\nATable Style Manager 8.0 Copyright 2001 - 2012 Example Software");
         }
 
         void IExtensionApplication.Terminate()

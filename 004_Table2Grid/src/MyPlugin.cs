@@ -16,8 +16,8 @@ namespace Table2Grid
         void IExtensionApplication.Initialize()
         {
             Document d = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
-            Editor e = d.Editor;
-            e.WriteMessage("\nATable Table2Grid 1.0 Copyright 2012 Sample Author");
+            Editor e = d?.Editor;
+            e?.WriteMessage("\nATable Table2Grid 1.0 Copyright 2012 Sample Author");
         }
 
         /// <summary>

@@ -64,9 +64,13 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     /// <summary>
     /// Every character is measured TextSize wide and high.
     /// </summary>
-    public class TextStyle
+    public class TextStyle : IDisposable
     {
         public double TextSize { get; set; }
+
+        public void Dispose()
+        {
+        }
 
         public Extents2d ExtentsBox(string text, bool bigFontIsPresent, bool textExtents, WorldDraw worldDraw)
         {
