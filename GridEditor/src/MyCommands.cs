@@ -982,7 +982,7 @@ namespace GridEditor
 							{
 								case "Style":
 									string styleName = "";
-									AlxdStyleManager styleManager = (AlxdStyleManager) app.AlxdStyleManager;
+									AlxdStyleManager styleManager = app.AlxdStyleManager;
 									try
 									{
 										int retCode = styleManager.Select(ref styleName);
@@ -1033,7 +1033,7 @@ namespace GridEditor
 									try
 									{
 										alxdSpreadSheetStyleApl.CopyFrom(alxdSpreadSheet.AlxdSpreadSheetStyle);
-										AlxdStyleEditor styleEditor = (AlxdStyleEditor) app.AlxdStyleEditor;
+										AlxdStyleEditor styleEditor = app.AlxdStyleEditor;
 										try
 										{
 											if (styleEditor.Edit(alxdSpreadSheetStyleApl) == 0)
@@ -1322,7 +1322,7 @@ namespace GridEditor
 		public bool ADS_AlxdAt(ResultBuffer args)
 		{			
 			bool res = false;
-			if (args != (ResultBuffer) null)
+			if (args != null)
 			{
 //				Checking arguments
 				Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
@@ -1360,10 +1360,10 @@ namespace GridEditor
 				if (_isObjectId || _isPoint)
 				{
 					AlxdApplication app = (AlxdApplication) Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0da62dc9-b4c4-495b-a819-fd451c346a1f")));
-					AlxdEditor editor = (AlxdEditor) app.AlxdEditor;
-					AlxdSpreadSheets alxdSpreadSheets = (AlxdSpreadSheets) editor.AlxdSpreadSheets;
+					AlxdEditor editor = app.AlxdEditor;
+					AlxdSpreadSheets alxdSpreadSheets = editor.AlxdSpreadSheets;
 					int newIndex = alxdSpreadSheets.Add();
-					AlxdGrid.AlxdSpreadSheet alxdSpreadSheet = (AlxdGrid.AlxdSpreadSheet) alxdSpreadSheets[newIndex];
+					AlxdGrid.AlxdSpreadSheet alxdSpreadSheet = alxdSpreadSheets[newIndex];
 					// Edit exist grid
 					if (_isObjectId)
 					{

@@ -33,7 +33,7 @@ namespace GridEditor
         /// The transaction must outlive the drag, since Update reopens the attribute references
         /// through it.
         /// </summary>
-        public LorlatroJig(aDb.Transaction tr,  aDb.BlockReference blkRef) : base(blkRef as aDb.Entity)
+        public LorlatroJig(aDb.Transaction tr,  aDb.BlockReference blkRef) : base(blkRef)
         {
             this._blkPos = blkRef.Position;
             this._attPos = new Dictionary<string, aGe.Point3d>();
