@@ -60,7 +60,7 @@ namespace GalteNix
               }
               break;
             // A 3D point adds X, Y and Z, so (1 2 3) adds 6.
-            case (int)LispDataType.Point3d://5009
+            case (int)LispDataType.Point3d:
               Point3d point3dValue = (Point3d)value.Value;
               result += point3dValue.X;
               result += point3dValue.Y;
@@ -102,12 +102,12 @@ namespace GalteNix
                     case ( int )LispDataType.Orientation:
                         continue;
                     // A list start opens a new row, and values up to the list end go into it.
-                    case (int) LispDataType.ListBegin: //5016:
+                    case (int) LispDataType.ListBegin:
                         isList = true;
                         int index = arr.Add( new ArrayList() );
                         row = ( ( ArrayList ) arr[index] );
                         continue;
-                    case (int) LispDataType.ListEnd: // 5017:
+                    case (int) LispDataType.ListEnd:
                         isList = false;
                         continue;
                     case ( int )LispDataType.Int16:
@@ -152,7 +152,7 @@ namespace GalteNix
                           }
                         row.Add( d );
                         break;
-                    case ( int )LispDataType.Point3d://5009
+                    case ( int )LispDataType.Point3d:
                         if( !isList )
                           {
                             index = arr.Add( new ArrayList() );

@@ -1399,12 +1399,11 @@ namespace GridEditor
 										BlockReference acBlkRef = (BlockReference) tr.GetObject(objectId, OpenMode.ForRead);
 										Matrix3d mtx = acBlkRef.BlockTransform;
 										tr.Commit();
-										Point3d tgPoint = point;
 										// Converts the world point into block definition
 										// coordinates: undo the reference transform, then offset
 										// by the block origin, since cell lookup works in
 										// definition space.
-										tgPoint = tgPoint.TransformBy(mtx.Inverse());
+										Point3d tgPoint = point.TransformBy(mtx.Inverse());
 										tgPoint += origin.GetAsVector();
 
 										AlxdSpreadSheetSelections selections = alxdSpreadSheet.AlxdSpreadSheetSelections;

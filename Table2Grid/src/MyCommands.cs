@@ -13,15 +13,13 @@ namespace Table2Grid
         [LispFunction("c:atExchangeTable2Grid", "c:atExchangeTable2Grid")]
         public ResultBuffer CallFunction(ResultBuffer args)
         {
-            // Type code 5005 marks each value as a text string for the LISP caller; the order
-            // caption, description, handler name is the order the caller reads them.
-            ResultBuffer result = new ResultBuffer(
-               new TypedValue(5005, "Импорт из таблицы AutoCAD..."),
-               new TypedValue(5005, "Импорт таблицы AutoCAD в текущую таблицу ATable"),
-               new TypedValue(5005, "lorlatro:atInterfaceTable2Grid")
+            // Each value goes to the LISP caller as a text string; the order caption, description,
+            // handler name is the order the caller reads them.
+            return new ResultBuffer(
+               new TypedValue((int) LispDataType.Text, "Импорт из таблицы AutoCAD..."),
+               new TypedValue((int) LispDataType.Text, "Импорт таблицы AutoCAD в текущую таблицу ATable"),
+               new TypedValue((int) LispDataType.Text, "lorlatro:atInterfaceTable2Grid")
             );
-			
-            return result;
         }
     }
 }
