@@ -621,19 +621,19 @@ namespace GridEditor
 						objId = new ObjectId((IntPtr) alxdSpreadSheet.BlockDefinitionID32);
 					}
 					acBlkRef = new BlockReference(new Point3d(0, 0, 0), objId);
-					LorlatroJig mcj = new LorlatroJig(acTrans, acBlkRef);
-					mcj.AttUpdate();
+					LorlatroJig jig = new LorlatroJig(acTrans, acBlkRef);
+					jig.AttUpdate();
 					bool finish = false;
 					do
 					{
 						
-						PromptResult dr = ed.Drag(mcj);
+						PromptResult dr = ed.Drag(jig);
 						
 						if (dr.Status == PromptStatus.OK)
 						{
 							BlockTableRecord modelBlkTblRec = (BlockTableRecord) acTrans.GetObject(acCurDb.CurrentSpaceId, OpenMode.ForWrite);
-							modelBlkTblRec.AppendEntity(mcj.GetEntity());
-							acTrans.AddNewlyCreatedDBObject(mcj.GetEntity(), true);
+							modelBlkTblRec.AppendEntity(jig.GetEntity());
+							acTrans.AddNewlyCreatedDBObject(jig.GetEntity(), true);
 							acDoc.TransactionManager.QueueForGraphicsFlush();
 							// Commit before storing the reference ID and writing the dictionary,
 							// so the stored ID belongs to a database-resident object.
@@ -970,12 +970,12 @@ namespace GridEditor
 					// for the jig and style previews but is not kept unless the user places it,
 					// when it is unerased below.
 					acBlkRef.Erase();
-					LorlatroJig mcj = new LorlatroJig(acTrans, acBlkRef);
-					mcj.AttUpdate();
+					LorlatroJig jig = new LorlatroJig(acTrans, acBlkRef);
+					jig.AttUpdate();
 					do
 					{
 						
-						PromptResult dr = ed.Drag(mcj);
+						PromptResult dr = ed.Drag(jig);
 						if (dr.Status == PromptStatus.Keyword)
 						{
 							switch (dr.StringResult)
@@ -1009,7 +1009,7 @@ namespace GridEditor
 														alxdSpreadSheet.BlockReferenceID32 = acBlkRef.ObjectId.OldIdPtr.ToInt32();
 													}
 													alxdSpreadSheet.RedrawBlockDefinitionFull();
-													mcj.AttUpdate();
+													jig.AttUpdate();
 													ed.WriteMessage("\nATable style [" + styleName + "] loaded successfully.");
 												}
 												else
@@ -1181,23 +1181,23 @@ namespace GridEditor
 			/// </summary>
 			private bool DrawHorBox(int index, Vector3d normal, WorldDraw wd)
 			{
-				double dh = _ssh.AlxdColumns[index].DrawingSize;
-				double dw = _defaultSize;
+				double boxWidth = _ssh.AlxdColumns[index].DrawingSize;
+				double boxHeight = _defaultSize;
 				// Labels are 1-based, so column index 0 is shown as "A".
 				string text = NumToString(index + 1);
 				Point3d position = new Point3d(_ssh.AlxdColumns[index].Coord, 0, 0);
 				Point3dCollection collection = new Point3dCollection();
 				collection.Add(new Point3d(position.X, position.Y, position.Z));
-				collection.Add(new Point3d(position.X, position.Y + dw, position.Z));
-				collection.Add(new Point3d(position.X + dh, position.Y + dw, position.Z));
-				collection.Add(new Point3d(position.X + dh, position.Y, position.Z));
+				collection.Add(new Point3d(position.X, position.Y + boxHeight, position.Z));
+				collection.Add(new Point3d(position.X + boxWidth, position.Y + boxHeight, position.Z));
+				collection.Add(new Point3d(position.X + boxWidth, position.Y, position.Z));
 				TextStyle textStyle = new TextStyle();
 				textStyle.TextSize = _textHeight;
 				Extents2d extents = textStyle.ExtentsBox(text, false, true, wd);
 				textStyle.Dispose();
 				// Centres the label in the box: half the box size minus half the measured text
 				// extent, on each axis.
-				Point3d textPos = new Point3d(position.X + dh / 2 - (extents.MaxPoint.X - extents.MinPoint.X) / 2, position.Y + dw / 2 - (extents.MaxPoint.Y - extents.MinPoint.Y) / 2, position.Z);
+				Point3d textPos = new Point3d(position.X + boxWidth / 2 - (extents.MaxPoint.X - extents.MinPoint.X) / 2, position.Y + boxHeight / 2 - (extents.MaxPoint.Y - extents.MinPoint.Y) / 2, position.Z);
 				wd.Geometry.Polyline(collection, normal, IntPtr.Zero);
 				wd.Geometry.Text(textPos, normal, Vector3d.XAxis, _textHeight, 1, 0, text);
 				return true;
@@ -1209,21 +1209,21 @@ namespace GridEditor
 			/// </summary>
 			private bool DrawVerBox(int index, Vector3d normal, WorldDraw wd)
 			{
-				double dh = _defaultSize;
-				double dw = _ssh.AlxdRows[index].DrawingSize;
+				double boxWidth = _defaultSize;
+				double boxHeight = _ssh.AlxdRows[index].DrawingSize;
 				// Row labels are 1-based decimal numbers, so row index 0 is shown as "1".
 				string text = (index + 1).ToString();
 				Point3d position = new Point3d(0, _ssh.AlxdRows[index].Coord, 0);
 				Point3dCollection collection = new Point3dCollection();
 				collection.Add(new Point3d(position.X, position.Y, position.Z));
-				collection.Add(new Point3d(position.X - dh, position.Y, position.Z));
-				collection.Add(new Point3d(position.X - dh, position.Y - dw, position.Z));
-				collection.Add(new Point3d(position.X, position.Y - dw, position.Z));
+				collection.Add(new Point3d(position.X - boxWidth, position.Y, position.Z));
+				collection.Add(new Point3d(position.X - boxWidth, position.Y - boxHeight, position.Z));
+				collection.Add(new Point3d(position.X, position.Y - boxHeight, position.Z));
 				TextStyle textStyle = new TextStyle();
 				textStyle.TextSize = _textHeight;
 				Extents2d extents = textStyle.ExtentsBox(text, false, true, wd);
 				textStyle.Dispose();
-				Point3d textPos = new Point3d(position.X - dh / 2 - (extents.MaxPoint.X - extents.MinPoint.X) / 2, position.Y - dw / 2 - (extents.MaxPoint.Y - extents.MinPoint.Y) / 2, position.Z);
+				Point3d textPos = new Point3d(position.X - boxWidth / 2 - (extents.MaxPoint.X - extents.MinPoint.X) / 2, position.Y - boxHeight / 2 - (extents.MaxPoint.Y - extents.MinPoint.Y) / 2, position.Z);
 				wd.Geometry.Polyline(collection, normal, IntPtr.Zero);
 				wd.Geometry.Text(textPos, normal, Vector3d.XAxis, _textHeight, 1, 0, text);
 				return true;
