@@ -14,7 +14,7 @@ namespace Tests
     /// Runs the host example in this process on typed input, as a user would, and reads what it
     /// prints. The drawing is shared by the tests, so each makes the tables it needs.
     /// </summary>
-    public class JobTests
+    public class PlugInTests
     {
         private static string Run(string input)
         {
