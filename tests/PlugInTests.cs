@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -82,15 +83,17 @@ namespace Tests
             Assert.Contains("ATable Style Manager 8.0", output);
             Assert.Contains("ATable Table2Grid 1.0", output);
             // Loaded with no drawing open, the plug-ins load without their banners.
+            // The drawing program's own side closes drawings, so the test reaches the stand-in's field.
+            FieldInfo active = typeof(DocumentCollection).GetField("<MdiActiveDocument>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
             Document doc = Application.DocumentManager.MdiActiveDocument;
-            Application.DocumentManager.MdiActiveDocument = null;
+            active.SetValue(Application.DocumentManager, null);
             try
             {
                 Assert.DoesNotContain("ATable Editor 8.0", Run(""));
             }
             finally
             {
-                Application.DocumentManager.MdiActiveDocument = doc;
+                active.SetValue(Application.DocumentManager, doc);
             }
         }
 
